@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Obrotro.Xaxd.Utils.Windows
@@ -63,6 +64,32 @@ namespace Obrotro.Xaxd.Utils.Windows
         /// </summary>
         private const uint NO_ERROR = 0;
         private const uint ERROR_ALREADY_EXISTS = 183;
+
+        /// <summary>
+        /// Runs a configuration call between HttpInitialize and HttpTerminate; HttpTerminate also
+        /// runs when the action throws, and a failed HttpInitialize throws before the action.
+        /// </summary>
+        private static void CallHttpApi(Action body)
+        {
+            var version = new NativeMethods.HTTPAPI_VERSION { HttpApiMajorVersion = 1, HttpApiMinorVersion = 0 };
+            ThrowWin32ExceptionIfError(NativeMethods.HttpInitialize(version, NativeMethods.HTTP_INITIALIZE_CONFIG, IntPtr.Zero));
+            try
+            {
+                body();
+            }
+            finally
+            {
+                NativeMethods.HttpTerminate(NativeMethods.HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
+            }
+        }
+
+        private static void ThrowWin32ExceptionIfError(uint errorCode)
+        {
+            if (errorCode != NO_ERROR)
+            {
+                throw new Win32Exception((int)errorCode);
+            }
+        }
 
         #endregion
     }
