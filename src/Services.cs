@@ -21,17 +21,23 @@ namespace Obrotro.Xaxd.Utils.Windows
         /// </summary>
         public static string GetServiceAccount(ServiceRunnerAccount accountType, string accountName)
         {
+            WellKnownSidType sidType;
             switch (accountType)
             {
                 case ServiceRunnerAccount.LocalSystem:
-                    return new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null).Translate(typeof(NTAccount)).Value;
+                    sidType = WellKnownSidType.LocalSystemSid;
+                    break;
                 case ServiceRunnerAccount.LocalService:
-                    return new SecurityIdentifier(WellKnownSidType.LocalServiceSid, null).Translate(typeof(NTAccount)).Value;
+                    sidType = WellKnownSidType.LocalServiceSid;
+                    break;
                 case ServiceRunnerAccount.NetworkService:
-                    return new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null).Translate(typeof(NTAccount)).Value;
+                    sidType = WellKnownSidType.NetworkServiceSid;
+                    break;
                 default:
                     return accountName;
             }
+
+            return new SecurityIdentifier(sidType, null).Translate(typeof(NTAccount)).Value;
         }
     }
 }
