@@ -26,8 +26,8 @@ namespace Obrotro.Xaxd.Utils.Windows {
                     // otherwise next line will be null)
                     NetworkInterface networkInterface = GetNetworkInterfaceByIndex(index);
                     IPInterfaceProperties? properties = networkInterface.GetIPProperties();
-                    // getting the first gateway is good enough (odds of having more than one are nearly zero)
-                    if (properties?.GatewayAddresses?.FirstOrDefault()?.Address is IPAddress gatewayAddress) {
+                    // getting the first gateway of the destination's address family is good enough (odds of having more than one are nearly zero)
+                    if (properties?.GatewayAddresses?.FirstOrDefault(gateway => gateway.Address.AddressFamily == address.AddressFamily)?.Address is IPAddress gatewayAddress) {
                         // validate that the index returned by GetBestInterface is the same as what IPInterfaceProperties thinks the index is
                         // note it's possible to have both ipv4 and ipv6 properties, with potentially different indices, so just check the
                         // index for the ip version the called in with

@@ -18,8 +18,9 @@ namespace Obrotro.Xaxd.Utils.Windows
             }
 
             nint bufferPtr;
-            // The buffer returned on success is not freed here.
-            return NativeMethods.NetLocalGroupGetInfo(null, groupName, 1, out bufferPtr) == 0;
+            bool exists = NativeMethods.NetLocalGroupGetInfo(null, groupName, 1, out bufferPtr) == 0;
+            NativeMethods.NetApiBufferFree(bufferPtr);
+            return exists;
         }
 
         public static bool CreateLocalGroup(string groupName, string comment)
@@ -35,6 +36,7 @@ namespace Obrotro.Xaxd.Utils.Windows
             // An existing group counts as success, and its comment is left unchanged.
             if (NativeMethods.NetLocalGroupGetInfo(null, groupName, 1, out bufferPtr) == NativeMethods.NerrSuccess)
             {
+                NativeMethods.NetApiBufferFree(bufferPtr);
                 return true;
             }
 
@@ -67,6 +69,7 @@ namespace Obrotro.Xaxd.Utils.Windows
                 return true;
             }
 
+            NativeMethods.NetApiBufferFree(bufferPtr);
             return NativeMethods.NetLocalGroupDel(null, groupName) == NativeMethods.NerrSuccess;
         }
     }

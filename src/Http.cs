@@ -80,6 +80,7 @@ namespace Obrotro.Xaxd.Utils.Windows
 
                 // Freed after the last native call that reads it and before any throw, so an error
                 // code does not leave the buffer allocated.
+                Marshal.DestroyStructure<HTTP_SERVICE_CONFIG_URLACL_SET>(configInformation);
                 Marshal.FreeCoTaskMem(configInformation);
 
                 if (errorCode != NO_ERROR)
@@ -139,6 +140,7 @@ namespace Obrotro.Xaxd.Utils.Windows
                 uint errorCode = HttpDeleteServiceConfiguration(IntPtr.Zero,
                     HTTP_SERVICE_CONFIG_ID.HttpServiceConfigUrlAclInfo, configInformation, configInformationSize,
                     IntPtr.Zero);
+                Marshal.DestroyStructure<HTTP_SERVICE_CONFIG_URLACL_SET>(configInformation);
                 Marshal.FreeCoTaskMem(configInformation);
 
                 if (errorCode != NO_ERROR)

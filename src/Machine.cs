@@ -148,13 +148,13 @@ namespace Obrotro.Xaxd.Utils.Windows
         /// </summary>
         private static DirectoryServices.DirectoryEntry BindToObject(string objectDN)
         {
-            DirectoryServices.DirectoryEntry entry;
+            DirectoryServices.DirectoryEntry entry = null;
 
             // Try direct binding first.
             try
             {
                 // A slash inside a distinguished name would be read as an ADsPath separator, so it
-                // is escaped for the serverless path.
+                // is escaped in each binding path.
                 entry = new DirectoryServices.DirectoryEntry(LdapPrefix + objectDN.Replace("/", "\\/"));
                 // Constructing a DirectoryEntry does not contact the directory; RefreshCache
                 // forces the bind so failures surface here.
@@ -162,6 +162,7 @@ namespace Obrotro.Xaxd.Utils.Windows
             }
             catch (Exception)
             {
+                entry?.Dispose();
                 entry = null;
             }
 
@@ -178,11 +179,12 @@ namespace Obrotro.Xaxd.Utils.Windows
                         "{0}{1}/{2}",
                         LdapPrefix,
                         pdc,
-                        objectDN));
+                        objectDN.Replace("/", "\\/")));
                     entry.RefreshCache();
                 }
                 catch (Exception)
                 {
+                    entry?.Dispose();
                     entry = null;
                 }
             }
@@ -198,11 +200,12 @@ namespace Obrotro.Xaxd.Utils.Windows
                         "{0}{1}/{2}",
                         LdapPrefix,
                         domainName,
-                        objectDN));
+                        objectDN.Replace("/", "\\/")));
                     entry.RefreshCache();
                 }
                 catch (Exception)
                 {
+                    entry?.Dispose();
                     entry = null;
                 }
             }
@@ -219,11 +222,12 @@ namespace Obrotro.Xaxd.Utils.Windows
                         "{0}{1}/{2}",
                         LdapPrefix,
                         dc.Name,
-                        objectDN));
+                        objectDN.Replace("/", "\\/")));
                     entry.RefreshCache();
                 }
                 catch (Exception)
                 {
+                    entry?.Dispose();
                     entry = null;
                 }
             }
