@@ -149,13 +149,14 @@ namespace Obrotro.Xaxd.Utils.Windows
         private static DirectoryServices.DirectoryEntry BindToObject(string objectDN)
         {
             DirectoryServices.DirectoryEntry entry = null;
+            // A slash inside a distinguished name would be read as an ADsPath separator, so it is
+            // escaped once for every binding path.
+            string escapedDN = objectDN.Replace("/", "\\/");
 
             // Try direct binding first.
             try
             {
-                // A slash inside a distinguished name would be read as an ADsPath separator, so it
-                // is escaped in each binding path.
-                entry = new DirectoryServices.DirectoryEntry(LdapPrefix + objectDN.Replace("/", "\\/"));
+                entry = new DirectoryServices.DirectoryEntry(LdapPrefix + escapedDN);
                 // Constructing a DirectoryEntry does not contact the directory; RefreshCache
                 // forces the bind so failures surface here.
                 entry.RefreshCache();
@@ -179,7 +180,7 @@ namespace Obrotro.Xaxd.Utils.Windows
                         "{0}{1}/{2}",
                         LdapPrefix,
                         pdc,
-                        objectDN.Replace("/", "\\/")));
+                        escapedDN));
                     entry.RefreshCache();
                 }
                 catch (Exception)
@@ -200,7 +201,7 @@ namespace Obrotro.Xaxd.Utils.Windows
                         "{0}{1}/{2}",
                         LdapPrefix,
                         domainName,
-                        objectDN.Replace("/", "\\/")));
+                        escapedDN));
                     entry.RefreshCache();
                 }
                 catch (Exception)
@@ -222,7 +223,7 @@ namespace Obrotro.Xaxd.Utils.Windows
                         "{0}{1}/{2}",
                         LdapPrefix,
                         dc.Name,
-                        objectDN.Replace("/", "\\/")));
+                        escapedDN));
                     entry.RefreshCache();
                 }
                 catch (Exception)
