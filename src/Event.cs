@@ -32,8 +32,7 @@ namespace Obrotro.Xaxd.Utils.Windows {
                     // Another process can create or remove the event between the open and this
                     // call; those races surface as these exceptions and the loop tries to open
                     // again.
-                    EventWaitHandle eventWaitHandle = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, eventName, out bool _, eventWaitHandleSecurity);
-                    return eventWaitHandle;
+                    return EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, eventName, out bool _, eventWaitHandleSecurity);
                 }
                 catch (WaitHandleCannotBeOpenedException) {
                     continue;

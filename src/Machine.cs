@@ -33,10 +33,10 @@ namespace Obrotro.Xaxd.Utils.Windows
                 // length into bufSize.
                 if (!NativeMethods.GetComputerObjectNameW(format, buf, ref bufSize))
                 {
-                    Exception e = new Win32Exception(Marshal.GetLastWin32Error());
+                    Win32Exception e = new Win32Exception(Marshal.GetLastWin32Error());
                     // Only a too-small buffer is expected from the sizing call; any other error
                     // means the name cannot be read at all.
-                    if (((Win32Exception)e).NativeErrorCode != ErrorInsufficientBuffer)
+                    if (e.NativeErrorCode != ErrorInsufficientBuffer)
                     {
                         return null;
                     }
