@@ -15,9 +15,9 @@ namespace Obrotro.Xaxd.Utils.Windows
             // the pair is retried up to maxRetries times before returning null.
             while (maxRetries-- > 0)
             {
-                if (MutexAcl.TryOpenExisting(mutexName, mutexRights, out System.Threading.Mutex setupMutex))
+                if (MutexAcl.TryOpenExisting(mutexName, mutexRights, out System.Threading.Mutex existingMutex))
                 {
-                    return setupMutex;
+                    return existingMutex;
                 }
 
                 // The security descriptor is built once and reused across retries, as the account
