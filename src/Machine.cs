@@ -190,7 +190,7 @@ namespace Obrotro.Xaxd.Utils.Windows
                 }
             }
 
-            // Try binding through your computer's house domain next.
+            // Try binding through your computer's own domain next.
             if (entry == null)
             {
                 try
